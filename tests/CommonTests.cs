@@ -46,6 +46,20 @@ namespace Tests
         }
 
         [Fact]
+        public void ConfigVerifiesOnlyOnTheComputerThatMadeIt()
+        {
+            Config conf = new Config();
+            conf.Init();
+            Assert.NotEqual("", conf.ComputerFinger);
+            Assert.True(conf.Verify());
+            Common.SaveConfig(conf);
+            Assert.True(Common.LoadConfig().Verify());
+
+            conf.ComputerFinger = "another computer";
+            Assert.False(conf.Verify());
+        }
+
+        [Fact]
         public void LogDecryptWritesTheLogAsText()
         {
             Common.LogWrite("first entry");
