@@ -25,7 +25,7 @@ namespace System.Management
         }
 
         // the instances of a WMI class on this machine
-        internal static List<ManagementBaseObject> Instances(string className)
+        internal static ManagementObjectCollection Instances(string className)
         {
             List<ManagementBaseObject> instances = new List<ManagementBaseObject>();
             if (string.Equals(className, "Win32_Processor", StringComparison.OrdinalIgnoreCase))
@@ -40,7 +40,7 @@ namespace System.Management
                     instances.Add(new ManagementObject().With("PNPDeviceID", Path.GetFileName(disk)).With("Signature", size));
                 }
             }
-            return instances;
+            return new ManagementObjectCollection(instances);
         }
     }
 
@@ -110,7 +110,7 @@ namespace System.Management
 
         public ManagementObjectCollection GetInstances()
         {
-            return new ManagementObjectCollection(ManagementBaseObject.Instances(_className));
+            return ManagementBaseObject.Instances(_className);
         }
     }
 
@@ -130,7 +130,7 @@ namespace System.Management
 
         public ManagementObjectCollection Get()
         {
-            return new ManagementObjectCollection(ManagementBaseObject.Instances(Query.ClassName));
+            return ManagementBaseObject.Instances(Query.ClassName);
         }
     }
 }
