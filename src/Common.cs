@@ -198,21 +198,32 @@ namespace braronix
         /// <returns></returns>
         public static JObject GetJson(string url)
         {
+            HttpWebRequest request = null;
+            HttpWebResponse response = null;
             try
             {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+                request = (HttpWebRequest)WebRequest.Create(url);
                 request.Proxy = null;
                 request.KeepAlive = false;
                 request.Method = "GET";
                 request.ContentType = "application/json; charset=UTF-8";
                 request.AutomaticDecompression = DecompressionMethods.GZip;
                 request.UserAgent = "BraronixClient"; ;
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
                 Stream s = response.GetResponseStream();
                 StreamReader reader = new StreamReader(s, System.Text.Encoding.UTF8);
                 string retString = reader.ReadToEnd();
                 reader.Close();
                 s.Close();
+
+                return (JObject)JsonConvert.DeserializeObject(retString);
+            }
+            catch
+            {
+                return null;
+            }
+            finally
+            {
                 if (response != null)
                 {
                     response.Close();
@@ -221,12 +232,6 @@ namespace braronix
                 {
                     request.Abort();
                 }
-
-                return (JObject)JsonConvert.DeserializeObject(retString);
-            }
-            catch
-            {
-                return null;
             }
         }
 
