@@ -208,7 +208,7 @@ namespace braronix
                 request.Method = "GET";
                 request.ContentType = "application/json; charset=UTF-8";
                 request.AutomaticDecompression = DecompressionMethods.GZip;
-                request.UserAgent = "BraronixClient"; ;
+                request.UserAgent = "BraronixClient";
                 response = (HttpWebResponse)request.GetResponse();
                 Stream s = response.GetResponseStream();
                 StreamReader reader = new StreamReader(s, System.Text.Encoding.UTF8);
