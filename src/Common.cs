@@ -138,29 +138,29 @@ namespace braronix
         /// <returns></returns>
         public static string GetComputerFinger()
         {
-            string Message = null;
+            string finger = null;
 
             //获取CPUID
-            string m_cpuId = null;
+            string cpuId = null;
             try
             {
                 ManagementClass mc = new ManagementClass("Win32_Processor");
                 ManagementObjectCollection moc = mc.GetInstances();
                 foreach (ManagementObject mo in moc)
                 {
-                    m_cpuId = mo.Properties["ProcessorId"].Value.ToString();
+                    cpuId = mo.Properties["ProcessorId"].Value.ToString();
                     break;
                 }
             }
             catch
             {
-                m_cpuId = "";
+                cpuId = "";
             }
-            Message += m_cpuId;
-            LogWrite("CpuId:" + m_cpuId);
+            finger += cpuId;
+            LogWrite("CpuId:" + cpuId);
 
             //获取硬盘SN
-            string m_hardId = null;
+            string hardDiskId = null;
             try
             {
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher();
@@ -171,15 +171,15 @@ namespace braronix
                 em.MoveNext();
                 ManagementBaseObject inst = em.Current;
 
-                m_hardId = inst.Properties["signature"].Value.ToString().Trim();
+                hardDiskId = inst.Properties["signature"].Value.ToString().Trim();
             }
             catch
             {
-                m_hardId = "";
+                hardDiskId = "";
             }
-            LogWrite("HardDiskId:" + m_hardId);
+            LogWrite("HardDiskId:" + hardDiskId);
 
-            return Message;
+            return finger;
         }
 
         /// <summary>
