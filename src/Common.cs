@@ -245,11 +245,11 @@ namespace braronix
             try
             {
                 info = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\r\n" + info + "\r\n";
-                Byte[] sendBytes = System.Text.Encoding.UTF8.GetBytes(info);
+                Byte[] bytes = System.Text.Encoding.UTF8.GetBytes(info);
                 //加密字节流
-                sendBytes = EncryptBytes(sendBytes);
+                bytes = EncryptBytes(bytes);
                 log = new FileStream(FILE_LOG, FileMode.Append, FileAccess.Write);
-                log.Write(sendBytes, 0, sendBytes.Length);
+                log.Write(bytes, 0, bytes.Length);
             }
             catch { }
             finally
@@ -273,11 +273,11 @@ namespace braronix
             FileStream log = null;
             try
             {
-                Byte[] sendBytes = File.ReadAllBytes(FILE_LOG);
+                Byte[] bytes = File.ReadAllBytes(FILE_LOG);
                 //解密
-                sendBytes = DecryptBytes(sendBytes);
+                bytes = DecryptBytes(bytes);
                 log = new FileStream(FILE_LOG_TXT, FileMode.Create);
-                log.Write(sendBytes, 0, sendBytes.Length);
+                log.Write(bytes, 0, bytes.Length);
             }
             catch { }
             finally
